@@ -235,16 +235,7 @@ namespace lanleRa.Installer.Custom
             session.Log("Create SmartConnect database and user");
             _session = session;
 
-            // Connects to master with the administrator credentials typed in, because the target
-            // database may not exist yet.
-            var connectionString = new SqlConnectionStringBuilder
-            {
-                DataSource = _session["SERVER_PROP"],
-                InitialCatalog = "master",
-                UserID = _session["USERNAME_PROP"],
-                Password = _session["PASSWORD_PROP"],
-                PacketSize = 4096
-            }.ConnectionString;
+            var connectionString = MasterConnectionString(_session);
 
             // try to create sc_user
             try
@@ -281,6 +272,22 @@ namespace lanleRa.Installer.Custom
             }
 
             return ActionResult.Success;
+        }
+
+        /// <summary>
+        /// Connects to master with the administrator credentials typed in, because the target
+        /// database may not exist yet.
+        /// </summary>
+        internal static string MasterConnectionString(Session session)
+        {
+            return new SqlConnectionStringBuilder
+            {
+                DataSource = session["SERVER_PROP"],
+                InitialCatalog = "master",
+                UserID = session["USERNAME_PROP"],
+                Password = session["PASSWORD_PROP"],
+                PacketSize = 4096
+            }.ConnectionString;
         }
 
         private static void DeleteWebSite(string name)
