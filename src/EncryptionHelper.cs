@@ -14,7 +14,7 @@ namespace lanleRa.Installer.Custom
     {
         private const string blankString = "SmartConnectBlankString";
         private readonly SymmetricAlgorithm cryptoProvider;
-        private readonly byte[] bytes = Encoding.ASCII.GetBytes("DES_KEY_HERE");
+        private readonly byte[] bytes = Encoding.ASCII.GetBytes("DES__KEY");
 
         public static string EncryptionKey = "RC2__KEY";
 
