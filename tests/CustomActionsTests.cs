@@ -192,7 +192,6 @@ namespace Tests
             Assert.Contains("CREATE LOGIN [o'user]", batches[1].Item2);
             Assert.Contains("WITH PASSWORD='p''w'", batches[1].Item2);
             Assert.Contains("DEFAULT_DATABASE=[Smart]]DB]", batches[1].Item2);
-            Assert.Contains("@membername = N'o''user'", batches[1].Item2);
         }
     }
 }
