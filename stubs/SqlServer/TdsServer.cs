@@ -88,9 +88,6 @@ namespace SqlServer
                         }
                     }
                 }
-                catch (EndOfStreamException)
-                {
-                }
                 catch (IOException)
                 {
                 }
