@@ -152,6 +152,7 @@ namespace lanleRa.Installer.Custom
         [CustomAction()]
         public static ActionResult EncryptConfigFiles(Session session)
         {
+            var result = ActionResult.Success;
             try
             {
                 _session = session;
@@ -162,13 +163,15 @@ namespace lanleRa.Installer.Custom
                 if (sc != null && sc.RequestState == InstallState.Local && sc.Name == "SmartConnectF")
                 {
                     var scAppConfigLocation = _session["APPDIR"] + "lanleRa Solutions\\SmartConnect\\lanleRa.SmartConnect.Setup.config";
-                    // Any failure here, such as a missing file or section, is ignored and the next
-                    // file is still tried.
+                    // Any failure here, such as a missing file or section, is logged and fails the
+                    // action, and the next file is still tried.
                     EncryptConfig(scAppConfigLocation);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                session.Log("Unable to encrypt the config file for SmartConnect: " + e.Message);
+                result = ActionResult.Failure;
             }
 
             try
@@ -181,8 +184,10 @@ namespace lanleRa.Installer.Custom
                     EncryptConfig(wcfAppConfigLocation);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                session.Log("Unable to encrypt the config file for wcf service SmartConnect: " + e.Message);
+                result = ActionResult.Failure;
             }
 
             try
@@ -195,12 +200,13 @@ namespace lanleRa.Installer.Custom
                     EncryptConfig(svcAppConfigLocation);
                 }
             }
-            catch (Exception)
+            catch (Exception e)
             {
+                session.Log("Unable to encrypt the config file for web service SmartConnect: " + e.Message);
+                result = ActionResult.Failure;
             }
 
-            // Returns success even if every config file failed to update.
-            return ActionResult.Success;
+            return result;
         }
 
         [CustomAction()]
