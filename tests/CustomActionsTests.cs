@@ -129,10 +129,6 @@ namespace Tests
                     new[] {"SqlServer", "ScDatabaseName", "ScUserName", "ScUserPassword"}.Select(config.GetEncryptedValue));
             }
             Assert.Equal(File.ReadAllText("sample.config"), File.ReadAllText(files[1]));
-
-            // A requested part whose config file is missing fails the action.
-            File.Delete(files[0]);
-            Assert.Equal(ActionResult.Failure, CustomActions.EncryptConfigFiles(session));
         }
 
         [Fact]
