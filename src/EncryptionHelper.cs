@@ -14,7 +14,7 @@ namespace lanleRa.Installer.Custom
     {
         private const string blankString = "SmartConnectBlankString";
         private readonly SymmetricAlgorithm cryptoProvider;
-        private readonly byte[] bytes = Encoding.ASCII.GetBytes("DES__KEY");
+        private readonly byte[] keyBytes = Encoding.ASCII.GetBytes("DES__KEY");
 
         public static string EncryptionKey = "RC2__KEY";
 
@@ -107,7 +107,7 @@ namespace lanleRa.Installer.Custom
         {
             using (var ms = new MemoryStream())
             {
-                var encryptor = cryptoProvider.CreateEncryptor(bytes, bytes);
+                var encryptor = cryptoProvider.CreateEncryptor(keyBytes, keyBytes);
                 using (var cs = new CryptoStream(ms, encryptor, CryptoStreamMode.Write))
                 {
                     using (var sw = new StreamWriter(cs))
@@ -132,7 +132,7 @@ namespace lanleRa.Installer.Custom
         {
             using (var ms = new MemoryStream(Convert.FromBase64String(encryptedPassword)))
             {
-                var decryptor = cryptoProvider.CreateDecryptor(bytes, bytes);
+                var decryptor = cryptoProvider.CreateDecryptor(keyBytes, keyBytes);
                 using (var cs = new CryptoStream(ms, decryptor, CryptoStreamMode.Read))
                 {
                     using (var sr = new StreamReader(cs))
@@ -143,7 +143,7 @@ namespace lanleRa.Installer.Custom
             }
         }
 
-        private static readonly byte[] key = Encoding.ASCII.GetBytes("SALT_PLACEHOLDER");
+        private static readonly byte[] salt = Encoding.ASCII.GetBytes("SALT_PLACEHOLDER");
         private static readonly byte[] iv = Encoding.ASCII.GetBytes("IV__PLACEHOLDER_");
     
         /// <summary>
@@ -156,14 +156,14 @@ namespace lanleRa.Installer.Custom
             if (string.IsNullOrEmpty(plainText))
                 throw new ArgumentNullException("plainText");
 
-            var ciphertext = "PASSPHRASE_PLACEHOLDER";
+            var passphrase = "PASSPHRASE_PLACEHOLDER";
             string outStr = null;
             RijndaelManaged aesAlg = null;
 
             try
             {
                 // Derive a new Encryption Key using PBKDF2 with 1000 rounds
-                var keyDerivationFunction = new Rfc2898DeriveBytes(ciphertext, key);
+                var keyDerivationFunction = new Rfc2898DeriveBytes(passphrase, salt);
                 aesAlg = new RijndaelManaged();
                 aesAlg.Key = keyDerivationFunction.GetBytes(aesAlg.KeySize / 8);
 
@@ -210,14 +210,14 @@ namespace lanleRa.Installer.Custom
             if (string.IsNullOrEmpty(cipherText))
                 throw new ArgumentNullException("cipherText");
 
-            var ciphertext = "PASSPHRASE_PLACEHOLDER";
+            var passphrase = "PASSPHRASE_PLACEHOLDER";
             RijndaelManaged aesAlg = null;
             string plaintext = null;
 
             try
             {
                 // Derive the key, given the salt
-                var keyDerivationFunction = new Rfc2898DeriveBytes(ciphertext, key);
+                var keyDerivationFunction = new Rfc2898DeriveBytes(passphrase, salt);
 
                 // Create AES algorithm with derived key
                 var cipherBytes = Convert.FromBase64String(cipherText);
