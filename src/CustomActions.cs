@@ -252,8 +252,8 @@ namespace lanleRa.Installer.Custom
                     myConnection.Open();
 
                     //create the SQL Server database
-                    var myString = CreateDatabaseString();
-                    using (var cmd = new SqlCommand(myString, myConnection))
+                    var commandText = CreateDatabaseString();
+                    using (var cmd = new SqlCommand(commandText, myConnection))
                     {
                         // The database must exist before the user script runs, since that script
                         // switches to it with USE.
@@ -261,8 +261,8 @@ namespace lanleRa.Installer.Custom
                     }
 
                     //create the SQL Server user
-                    myString = CreateUserString();
-                    using (var cmd = new SqlCommand(myString, myConnection))
+                    commandText = CreateUserString();
+                    using (var cmd = new SqlCommand(commandText, myConnection))
                     {
                         cmd.ExecuteNonQuery();
                     }
@@ -371,8 +371,8 @@ namespace lanleRa.Installer.Custom
                 if (name == "SmartConnect")
                 {
                     // static web service
-                    var _APP_MAIN = newSite.Applications.Add($"/{name}", location);
-                    _APP_MAIN.ApplicationPoolName = name;
+                    var application = newSite.Applications.Add($"/{name}", location);
+                    application.ApplicationPoolName = name;
                 }
 
                 server.CommitChanges();
