@@ -214,7 +214,6 @@ namespace lanleRa.Installer.Custom
         {
             _session = session;
             var success = false;
-            var error = string.Empty;
 
             // The dialog blocks the install until closed; only its Success flag decides the
             // result.
@@ -222,7 +221,6 @@ namespace lanleRa.Installer.Custom
             {
                 form.ShowDialog();
                 success = form.Success;
-                error = form.ErrorMessage;
             }
 
             if (!success)

@@ -17,8 +17,6 @@ namespace lanleRa.Installer.Custom
 
         public bool Success { get; private set; }
 
-        public string ErrorMessage { get; private set; } = string.Empty;
-
         public FormValidateSqlConnection(Session session)
         {
             _session = session;
@@ -66,7 +64,6 @@ namespace lanleRa.Installer.Custom
             }
             catch (Exception ex)
             {
-                ErrorMessage = ex.Message;
                 _labelResult.Text = "The connection to SQL Server failed: " + ex.Message;
             }
         }
